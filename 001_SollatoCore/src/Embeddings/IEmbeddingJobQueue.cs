@@ -35,6 +35,6 @@ public interface IEmbeddingJobQueue : IEmbeddingJobEnqueuer
     /// <summary>
     /// Counts of jobs per status, used for progress display.
     /// </summary>
-    Task<(int Pending, int Running, int Completed, int Failed)> GetCountsAsync(
+    Task<(int Pending, int Running, int Succeeded, int Failed)> GetCountsAsync(
         CancellationToken cancellationToken = default);
 }

@@ -263,10 +263,10 @@ public sealed class FtsSearchService : ISearchService
             SourcePath: content.SourcePath,
             Kind: content.Kind,
             MTime: content.MTime,
-            DisplaySnippet: displaySnippet ?? content.Text[..Math.Min(80, content.Text.Length)],
-            PreviewSnippet: previewSnippet ?? content.Text,
-            LocationDisplay: SegmentLocationFormatter.Format(content.MetadataJson),
-            HasMatch: displaySnippet is not null);
+            Snippet: displaySnippet ?? content.Text[..Math.Min(80, content.Text.Length)],
+            PreviewText: previewSnippet ?? content.Text,
+            LocationLabel: SegmentLocationFormatter.Format(content.MetadataJson),
+            HasLiteralMatch: displaySnippet is not null);
     }
 
     private static SearchResultItem BuildFallbackMatchItem(
@@ -286,10 +286,10 @@ public sealed class FtsSearchService : ISearchService
             SourcePath: sourcePath,
             Kind: kind,
             MTime: mtime,
-            DisplaySnippet: matchLabel + ": " + text[..Math.Min(80, text.Length)],
-            PreviewSnippet: matchLabel + "\n\n" + text[..Math.Min(250, text.Length)],
-            LocationDisplay: SegmentLocationFormatter.Format(metadataJson),
-            HasMatch: true);
+            Snippet: matchLabel + ": " + text[..Math.Min(80, text.Length)],
+            PreviewText: matchLabel + "\n\n" + text[..Math.Min(250, text.Length)],
+            LocationLabel: SegmentLocationFormatter.Format(metadataJson),
+            HasLiteralMatch: true);
     }
 
     private static (string? Text, string? MetadataJson) LoadFirstSegmentText(

@@ -306,7 +306,7 @@ public sealed class HybridSearchService : ISearchService
             var terms = queryText.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             var snippet = SnippetBuilder.BuildSnippet(Text, terms, 20, "[", "]", "...");
             // With no term found in the text, the preview falls back to the first 80 characters,
-            // and IsFieldMatch becomes false.
+            // and HasLiteralMatch becomes false.
             var previewSnippet = snippet ?? Text.Substring(0, Math.Min(80, Text.Length));
             // The wider 250-character snippet falls back to the whole segment text when no term
             // matches.
@@ -321,7 +321,7 @@ public sealed class HybridSearchService : ISearchService
                 previewSnippet,
                 previewField,
                 location,
-                IsFieldMatch: snippet != null);
+                HasLiteralMatch: snippet != null);
         }
     }
 }

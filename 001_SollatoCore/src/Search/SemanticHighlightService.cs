@@ -2,11 +2,6 @@ using Sollato.Core.Embeddings;
 
 namespace Sollato.Core.Search;
 
-public interface ISemanticHighlightService
-{
-    Task<string> HighlightAsync(string plainText, string query, CancellationToken cancellationToken = default);
-}
-
 /// <summary>
 /// 検索クエリとの意味的類似度に基づき、本文中の意味上の関連箇所を特定して
 /// 角括弧 <c>[…]</c> で装飾した文字列を返す（単語単位ではなく文単位でハイライトする）。

@@ -37,7 +37,7 @@ public interface ITranscriptionJobQueue
     /// <summary>
     /// Counts per status for progress display.
     /// </summary>
-    Task<(int Pending, int Running, int Completed, int Failed)> GetCountsAsync(
+    Task<(int Pending, int Running, int Succeeded, int Failed)> GetCountsAsync(
         CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<FailedTranscriptionJob>> GetFailedJobsAsync(

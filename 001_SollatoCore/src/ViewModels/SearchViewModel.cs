@@ -236,7 +236,7 @@ public partial class SearchViewModel : ObservableObject
         {
             var query = new SearchQuery(
                 QueryText,
-                Kind: SelectedKindFilter.Kind,
+                KindFilter: SelectedKindFilter.Kind,
                 PageIndex: PageIndex,
                 PageSize: PageSize,
                 Mode: SelectedSearchMode.Mode,

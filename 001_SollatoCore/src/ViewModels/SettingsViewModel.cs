@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Sollato.Core.Embeddings;
+using Sollato.Core.Indexing;
 using Sollato.Core.Models;
 using Sollato.Core.Services;
 using Sollato.Core.Settings;
@@ -483,7 +484,7 @@ public partial class SettingsViewModel : ObservableObject
 
         // New folders are always added as recursive with no exclude patterns; LoadAsync then
         // rebuilds both folder choice lists.
-        await _watchedFolders.AddAsync(path, recursive: true, excludePatterns: null);
+        await _watchedFolders.AddAsync(path, includeSubfolders: true, excludePatterns: null);
         await LoadAsync();
         StatusMessage = $"フォルダを追加しました: {path}(次回のスキャン/監視開始時に反映されます)";
     }
@@ -681,18 +682,18 @@ public partial class SettingsViewModel : ObservableObject
             var count = reader.GetInt32(1);
             // Status codes without a case here are ignored. Each counter is reset on every
             // refresh, so a status that no longer has rows shows 0.
-            switch ((IndexDocumentStatus)statusValue)
+            switch ((DocumentStatus)statusValue)
             {
-                case IndexDocumentStatus.Indexed:
+                case DocumentStatus.Indexed:
                     indexed = count;
                     break;
-                case IndexDocumentStatus.Error:
+                case DocumentStatus.Failed:
                     error = count;
                     break;
-                case IndexDocumentStatus.CloudOnly:
+                case DocumentStatus.Excluded:
                     cloudOnly = count;
                     break;
-                case IndexDocumentStatus.SizeExceeded:
+                case DocumentStatus.SizeExceeded:
                     sizeExceeded = count;
                     break;
             }

@@ -82,7 +82,7 @@ public sealed class FolderScanner
             var isKnown = known.TryGetValue(path, out var existing);
             // A file is unchanged only when it is Indexed and both mtime and size match. Rows in
             // any other status are processed again on every scan.
-            if (isKnown && existing.Status == (int)IndexingStatus.Indexed &&
+            if (isKnown && existing.Status == (int)DocumentStatus.Indexed &&
                 existing.MtimeUtc == mtimeUtc && existing.SizeBytes == info.Length)
             {
                 unchangedCount++;
@@ -115,7 +115,7 @@ public sealed class FolderScanner
 
             // "Changed" means the file was previously Indexed. Known rows in any other status
             // count as new.
-            if (isKnown && existing.Status == (int)IndexingStatus.Indexed)
+            if (isKnown && existing.Status == (int)DocumentStatus.Indexed)
             {
                 changedCount++;
             }
@@ -138,7 +138,7 @@ public sealed class FolderScanner
         // marked again and are not counted.
         foreach (var (path, row) in known)
         {
-            if (!seenPaths.Contains(path) && row.Status != (int)IndexingStatus.Deleted)
+            if (!seenPaths.Contains(path) && row.Status != (int)DocumentStatus.Deleted)
             {
                 await _indexWriter.MarkDocumentDeletedAsync(path, cancellationToken);
                 deletedCount++;

@@ -299,7 +299,7 @@ public sealed class PdfiumPdfTextExtractor : IPdfTextExtractor
 
     private static class NativeMethods
     {
-        private const string Lib = "pdfium.dll";
+        private const string Lib = "pdfium";
 
         [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)]
         public static extern void FPDF_InitLibraryWithConfig(IntPtr config);
