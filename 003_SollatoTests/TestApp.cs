@@ -83,7 +83,7 @@ public sealed class TestApp : IAsyncDisposable
             IndexWriter,
             ConnectionFactory);
 
-        WorkerPool = new JobWorkerPool(JobQueue, (extractors ?? (_ => [new PlainTextContentExtractor()]))(this), IndexWriter, ConnectionFactory);
+        WorkerPool = new JobWorkerPool(JobQueue, (extractors ?? (_ => [new PlainTextContentExtractor(), new OfficeContentExtractor()]))(this), IndexWriter, ConnectionFactory);
         Search = new SearchViewModel(SearchService, new SemanticHighlightService(EmbeddingService));
         Main = new MainViewModel(Search);
         WorkerPool.ProgressChanged += Main.UpdateJobProgress;
