@@ -5,6 +5,9 @@ using Sollato.Core.Indexing;
 using Sollato.Core.Indexing.Extractors;
 using Sollato.Core.Jobs;
 using Sollato.Core.Search;
+using Sollato.Core.Services.Ocr;
+using Sollato.Core.Services.Pdf;
+using Sollato.Core.Services.Preprocessing;
 using Sollato.Core.Services;
 using Sollato.Core.Settings;
 using Sollato.Core.Storage;
@@ -83,13 +86,30 @@ public sealed class TestApp : IAsyncDisposable
             IndexWriter,
             ConnectionFactory);
 
-        WorkerPool = new JobWorkerPool(JobQueue, (extractors ?? (_ => [new PlainTextContentExtractor(), new OfficeContentExtractor()]))(this), IndexWriter, ConnectionFactory);
+        OcrService = new OcrService(
+            new WindowsOcrEngine(NullLogger<WindowsOcrEngine>.Instance),
+            new TesseractOcrEngine(TessdataFolder, NullLogger<TesseractOcrEngine>.Instance),
+            new OpenCvImagePreprocessor(NullLogger<OpenCvImagePreprocessor>.Instance),
+            Settings,
+            NullLogger<OcrService>.Instance);
+        WorkerPool = new JobWorkerPool(JobQueue, (extractors ?? (_ => [
+            new PlainTextContentExtractor(),
+            new OfficeContentExtractor(),
+            new PdfContentExtractor(
+                new PdfiumPdfTextExtractor(NullLogger<PdfiumPdfTextExtractor>.Instance),
+                new PdfiumPdfRasterizer(NullLogger<PdfiumPdfRasterizer>.Instance),
+                OcrService),
+            new OcrImageContentExtractor(OcrService),
+        ]))(this), IndexWriter, ConnectionFactory);
         Search = new SearchViewModel(SearchService, new SemanticHighlightService(EmbeddingService));
         Main = new MainViewModel(Search);
         WorkerPool.ProgressChanged += Main.UpdateJobProgress;
         EmbeddingWorkerPool.ProgressChanged += Main.UpdateEmbeddingProgress;
         TranscriptionWorkerPool.ProgressChanged += Main.UpdateTranscriptionProgress;
     }
+
+    /// <summary>Debian's tesseract-ocr-jpn and tesseract-ocr-eng data.</summary>
+    public const string TessdataFolder = "/usr/share/tesseract-ocr/5/tessdata";
 
     public string Root { get; }
     public string DocsFolder { get; }
@@ -108,6 +128,7 @@ public sealed class TestApp : IAsyncDisposable
     public EmbeddingWorkerPool EmbeddingWorkerPool { get; }
     public TranscriptionModelLocator TranscriptionModelLocator { get; }
     public TranscriptionWorkerPool TranscriptionWorkerPool { get; }
+    public OcrService OcrService { get; }
     public JobWorkerPool WorkerPool { get; }
     public SearchViewModel Search { get; }
     public MainViewModel Main { get; }
