@@ -14,10 +14,10 @@ public sealed class DocumentKindToLabelConverter : IValueConverter
             ? kind switch
             {
                 DocumentKind.PlainText => "テキスト",
-                DocumentKind.OfficeDocument => "Office文書",
-                DocumentKind.Image => "画像(JPEG/PNG等)",
-                DocumentKind.Pdf => "PDF",
-                DocumentKind.MediaMetadata => "音声・動画(MP3/MP4等)",
+                DocumentKind.OfficeDoc => "Office文書",
+                DocumentKind.OcrImage => "画像(JPEG/PNG等)",
+                DocumentKind.OcrPdfPage => "PDF",
+                DocumentKind.AudioVideo => "音声・動画(MP3/MP4等)",
                 _ => value.ToString() ?? string.Empty,
             }
             : value?.ToString() ?? string.Empty;
