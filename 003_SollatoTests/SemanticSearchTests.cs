@@ -56,5 +56,9 @@ public class SemanticSearchTests
         await settings.StartBackfillCommand.ExecuteAsync(null);
         Assert.Equal("モデルが未配置のためバックフィルを開始できません。先にモデルを配置してください。", settings.StatusMessage);
         Assert.False(app.EmbeddingWorkerPool.IsRunning);
+
+        TinyEmbeddingModel.Write(app.Paths.EmbeddingModelFilePath);
+        settings.RecheckModelCommand.Execute(null);
+        Assert.Equal(("モデルを検出しました。", true), (settings.StatusMessage, settings.IsModelAvailable));
     }
 }
