@@ -54,6 +54,7 @@ public class OcrAndPdfTests
         await using var app = new TestApp();
         var pdf = Path.Combine(app.DocsFolder, "契約書.pdf");
         WritePdf(pdf, ("第一条 本契約は業務委託について定めるものとする。", true), ("第二条 報酬の支払いは翌月末日までに行うものとする。", true), ("納品スケジュール確定", false));
+        var pageFolders = Directory.GetDirectories(Path.GetTempPath(), "docdigitizer_pdf_*");
         await app.AddDocsAndScanAsync();
         await app.IndexAsync();
 
@@ -64,7 +65,7 @@ public class OcrAndPdfTests
         Assert.Equal(
             [(long)OcrEngineKind.ExistingPdfText, (long)OcrEngineKind.ExistingPdfText, (long)OcrEngineKind.Tesseract],
             Enumerable.Range(0, 3).Select(i => app.Count($"SELECT engine_kind FROM segments WHERE seg_index = {i}")));
-        Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "docdigitizer_pdf_*"));
+        Assert.Equal(pageFolders, Directory.GetDirectories(Path.GetTempPath(), "docdigitizer_pdf_*"));
     }
 
     [Fact]
