@@ -20,15 +20,17 @@ public class IndexingPipelineTests
         var notes = app.WriteDoc(Path.Combine("sub", "notes.md"), "quarterly roadmap draft");
         app.WriteDoc("~$budget.txt", "予算の下書き");
         app.WriteDoc("archive.zip", "予算");
+        app.WriteDoc(Path.Combine("node_modules", "lib.txt"), "予算");
 
         var scan = await app.AddDocsAndScanAsync();
-        Assert.Equal((2, 2), (scan.New, scan.ExcludedOrUnsupported));
+        Assert.Equal((2, 3), (scan.New, scan.ExcludedOrUnsupported));
         await app.IndexAsync();
         Assert.Equal((2, 0, 0), (app.Main.SucceededCount, app.Main.PendingCount, app.Main.FailedCount));
 
         var hit = Assert.Single(await app.SearchAsync("予算"));
         Assert.Equal(minutes, hit.SourcePath);
         Assert.Contains("[予算]", hit.Snippet);
+        Assert.Contains("来期[の予算]について", Assert.Single(await app.SearchAsync("予算 の予算")).Snippet);
         Assert.Equal(DocumentKind.PlainText, hit.Kind);
         Assert.Equal(notes, Assert.Single(await app.SearchAsync("roadmap")).SourcePath);
         Assert.Equal(minutes, Assert.Single(await app.SearchAsync("議事録")).SourcePath);

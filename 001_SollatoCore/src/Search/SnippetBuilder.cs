@@ -96,7 +96,7 @@ public static class SnippetBuilder
 
             var searchStart = 0;
             // Matches do not overlap within one term, but ranges from different terms may overlap
-            // or nest.
+            // or nest; those are merged below.
             while (searchStart <= window.Length - term.Length)
             {
                 var match = window.IndexOf(term, searchStart, StringComparison.OrdinalIgnoreCase);
@@ -119,8 +119,23 @@ public static class SnippetBuilder
         // in first so start stays correct.
         ranges.Sort((a, b) => b.Start.CompareTo(a.Start));
 
-        var builder = window;
+        // Ranges that overlap or nest are merged into one, so a mark never lands inside another
+        // range and shifts its offsets.
+        var merged = new List<(int Start, int End)>();
         foreach (var (start, end) in ranges)
+        {
+            if (merged.Count > 0 && end > merged[^1].Start)
+            {
+                merged[^1] = (start, Math.Max(end, merged[^1].End));
+            }
+            else
+            {
+                merged.Add((start, end));
+            }
+        }
+
+        var builder = window;
+        foreach (var (start, end) in merged)
         {
             builder = builder[..end] + postMark + builder[end..];
             builder = builder[..start] + preMark + builder[start..];

@@ -27,12 +27,13 @@ public static class GlobMatcher
     private static bool IsMatch(string input, string pattern)
     {
         // Escape the pattern first so special characters stay literal, then replace the
-        // escaped wildcard sequences with their regex equivalents.
-        var escaped = Regex.Escape(pattern);
+        // escaped wildcard sequences with their regex equivalents. Either separator in the pattern
+        // matches either one in the path, so "node_modules/**" also excludes "node_modules\a.txt".
+        var escaped = Regex.Escape(pattern.Replace('\\', '/'));
         // "**" must be replaced before "*". Otherwise each star becomes [^\\/]* and "**" could
         // never cross a separator. Example: "*.tmp" becomes ^[^\\/]*\.tmp$.
         var regexPattern = "^"
-            + escaped.Replace(@"\*\*", ".*").Replace(@"\*", @"[^\\/]*").Replace(@"\?", ".")
+            + escaped.Replace("/", @"[\\/]").Replace(@"\*\*", ".*").Replace(@"\*", @"[^\\/]*").Replace(@"\?", ".")
             + "$";
         return Regex.IsMatch(input, regexPattern, RegexOptions.IgnoreCase);
     }
