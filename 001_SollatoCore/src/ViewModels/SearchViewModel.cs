@@ -142,8 +142,12 @@ public partial class SearchViewModel : ObservableObject
         {
             // The non-null assertions hold because this method is only started after the null
             // checks in OnSelectedResultChanged.
-            PreviewText = await _semanticHighlightService!
+            var highlighted = await _semanticHighlightService!
                 .HighlightAsync(item.PreviewText!, QueryText, cancellationToken);
+            // A service that finishes without watching the token must not overwrite the preview
+            // of a newer selection.
+            cancellationToken.ThrowIfCancellationRequested();
+            PreviewText = highlighted;
         }
         catch (OperationCanceledException)
         {
@@ -221,12 +225,15 @@ public partial class SearchViewModel : ObservableObject
 
         // An empty or whitespace query clears the list without calling the service. The token
         // source created above still replaces the previous one, so any search in flight is
-        // discarded.
+        // discarded, and the busy flag it leaves set is cleared here.
         if (string.IsNullOrWhiteSpace(QueryText))
         {
             Results.Clear();
             TotalCount = 0;
             ErrorMessage = null;
+            IsSearching = false;
+            PreviousPageCommand.NotifyCanExecuteChanged();
+            NextPageCommand.NotifyCanExecuteChanged();
             return;
         }
 
