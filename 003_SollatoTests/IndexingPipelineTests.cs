@@ -100,19 +100,29 @@ public class IndexingPipelineTests
     public async Task Watcher_indexes_created_files_and_drops_deleted_ones()
     {
         await using var app = new TestApp();
+        app.WriteDoc(Path.Combine("old", "moved.txt"), "フォルダごと移した文書");
         await app.AddDocsAndScanAsync();
-        await app.WorkerPool.StartAsync(1);
+        await app.IndexAsync();
         using var watcher = new FolderWatcher((await app.Folders.ListAsync()).Single(), app.JobQueue, app.IndexWriter,
             new FileReadinessChecker(), app.Settings, null, app.TranscriptionJobQueue);
         watcher.Start();
 
         var created = app.WriteDoc("new.txt", "監視中に追加した文書");
-        await TestApp.WaitUntilAsync(() => app.Count("SELECT COUNT(*) FROM documents WHERE status = 1") == 1);
+        await TestApp.WaitUntilAsync(() => app.Count("SELECT COUNT(*) FROM documents WHERE status = 1") == 2);
         Assert.Equal(created, Assert.Single(await app.SearchAsync("追加")).SourcePath);
 
         File.Delete(created);
-        await TestApp.WaitUntilAsync(() => app.Count("SELECT COUNT(*) FROM documents WHERE status = 1") == 0);
+        await TestApp.WaitUntilAsync(() => app.Count("SELECT COUNT(*) FROM documents WHERE status = 1") == 1);
         Assert.Empty(await app.SearchAsync("追加"));
+
+        // A subfolder renamed inside the watched folder, then moved out of it.
+        var renamed = Path.Combine(app.DocsFolder, "renamed");
+        Directory.Move(Path.Combine(app.DocsFolder, "old"), renamed);
+        await TestApp.WaitUntilAsync(() => app.Count("SELECT COUNT(*) FROM documents WHERE status = 1") == 1 &&
+            app.Count($"SELECT COUNT(*) FROM documents WHERE status = 1 AND source_path = '{Path.Combine(renamed, "moved.txt")}'") == 1);
+        Directory.Move(renamed, Path.Combine(app.Root, "outside"));
+        await TestApp.WaitUntilAsync(() => app.Count("SELECT COUNT(*) FROM documents WHERE status = 1") == 0);
+        Assert.Empty(await app.SearchAsync("移した"));
     }
 
     [Fact]

@@ -26,6 +26,13 @@ public interface IIndexWriter
         CancellationToken cancellationToken = default);
 
     /// <summary>
+    /// Marks every document under the folder deleted, each as MarkDocumentDeletedAsync does.
+    /// </summary>
+    Task MarkDocumentsUnderFolderDeletedAsync(
+        string folderPath,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
     /// Records a file whose content is not local, using metadata only.
     /// </summary>
     Task MarkDocumentCloudOnlyAsync(

@@ -118,6 +118,40 @@ public sealed class IndexWriter : IIndexWriter, IDisposable
         }
     }
 
+    public async Task MarkDocumentsUnderFolderDeletedAsync(string folderPath, CancellationToken cancellationToken = default)
+    {
+        var paths = new List<string>();
+        await _writeLock.WaitAsync(cancellationToken);
+        try
+        {
+            using var command = _connection.CreateCommand();
+            // Every path under the folder sorts between "<folder><separator>" and the same with the
+            // separator's next character, so a sibling such as C:\Docs2 stays out and the lookup
+            // uses the source_path index.
+            command.CommandText = """
+                SELECT source_path FROM documents
+                WHERE source_path >= $first AND source_path < $last AND status <> $status;
+                """;
+            command.Parameters.AddWithValue("$first", folderPath + Path.DirectorySeparatorChar);
+            command.Parameters.AddWithValue("$last", folderPath + (char)(Path.DirectorySeparatorChar + 1));
+            command.Parameters.AddWithValue("$status", (int)DocumentStatus.Deleted);
+            using var reader = command.ExecuteReader();
+            while (reader.Read())
+            {
+                paths.Add(reader.GetString(0));
+            }
+        }
+        finally
+        {
+            _writeLock.Release();
+        }
+
+        foreach (var path in paths)
+        {
+            await MarkDocumentDeletedAsync(path, cancellationToken);
+        }
+    }
+
     public Task MarkDocumentCloudOnlyAsync(string sourcePath, DocumentKind kind, DateTime mtimeUtc, long fileSizeBytes, CancellationToken cancellationToken = default)
         => MarkDocumentExcludedAsync(sourcePath, kind, mtimeUtc, fileSizeBytes, DocumentStatus.Excluded, "cloud_only", cancellationToken);
 

@@ -46,9 +46,12 @@ public sealed class FolderWatcher : IDisposable
         _watcher = new FileSystemWatcher(folder.Path)
         {
             IncludeSubdirectories = folder.IncludeSubfolders,
+            // Subfolders that are created, renamed, moved or deleted are watched too when their
+            // files are indexed.
             NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite
+                | (folder.IncludeSubfolders ? NotifyFilters.DirectoryName : 0)
         };
-        _watcher.Created += (_, e) => OnRawEvent(e.FullPath, FileChangeKind.AddedOrModified);
+        _watcher.Created += (_, e) => OnRawAdded(e.FullPath);
         _watcher.Changed += (_, e) => OnRawEvent(e.FullPath, FileChangeKind.AddedOrModified);
         _watcher.Deleted += (_, e) => OnRawEvent(e.FullPath, FileChangeKind.Removed);
         // A rename becomes a removal of the old path plus an add of the new one. The old entry
@@ -56,13 +59,38 @@ public sealed class FolderWatcher : IDisposable
         _watcher.Renamed += (_, e) =>
         {
             OnRawEvent(e.OldFullPath, FileChangeKind.Removed);
-            OnRawEvent(e.FullPath, FileChangeKind.AddedOrModified);
+            OnRawAdded(e.FullPath);
         };
     }
 
     public void Start() => _watcher.EnableRaisingEvents = true;
 
     public void Stop() => _watcher.EnableRaisingEvents = false;
+
+    /// <summary>
+    /// A folder that arrives by creation, rename or move raises one event for itself and none for
+    /// the files it holds, so each of those files is routed as added.
+    /// </summary>
+    private void OnRawAdded(string path)
+    {
+        if (!Directory.Exists(path))
+        {
+            OnRawEvent(path, FileChangeKind.AddedOrModified);
+            return;
+        }
+
+        try
+        {
+            foreach (var file in Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
+            {
+                OnRawEvent(file, FileChangeKind.AddedOrModified);
+            }
+        }
+        catch (Exception)
+        {
+            // The folder went away or could not be read; the next full scan picks up its files.
+        }
+    }
 
     /// <summary>
     /// Filtering happens before debouncing, so excluded paths and unsupported additions never reach
@@ -94,6 +122,8 @@ public sealed class FolderWatcher : IDisposable
             if (kind == FileChangeKind.Removed)
             {
                 await _indexWriter.MarkDocumentDeletedAsync(path);
+                // A removed folder raises one event for itself, so the documents under it go too.
+                await _indexWriter.MarkDocumentsUnderFolderDeletedAsync(path);
                 return;
             }
 
