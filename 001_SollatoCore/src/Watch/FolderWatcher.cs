@@ -113,7 +113,8 @@ public sealed class FolderWatcher : IDisposable
     }
 
     /// <summary>
-    /// Event handlers must return void. Only IOException is caught here.
+    /// Event handlers must return void, so every exception is caught here: one escaping would end
+    /// the process.
     /// </summary>
     private async void OnFlushed(string path, FileChangeKind kind)
     {
@@ -175,9 +176,10 @@ public sealed class FolderWatcher : IDisposable
                 delay *= 2;
             }
         }
-        catch (IOException)
+        catch (Exception)
         {
-            // File moved or deleted between flush and processing — nothing to do.
+            // File moved or deleted between flush and processing, access denied or a database
+            // error: the change is dropped, and the next full scan picks it up.
         }
     }
 
