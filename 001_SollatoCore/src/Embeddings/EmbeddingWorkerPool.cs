@@ -84,6 +84,7 @@ public sealed class EmbeddingWorkerPool : IEmbeddingWorkerPool
 
             _services = null;
             _workers = null;
+            _cts.Dispose();
         }
     }
 
@@ -138,10 +139,19 @@ public sealed class EmbeddingWorkerPool : IEmbeddingWorkerPool
 
     private bool IsOcrQueueBusy()
     {
-        using var connection = _connectionFactory.OpenConnection();
-        using var command = connection.CreateCommand();
-        command.CommandText = "SELECT COUNT(*) FROM index_jobs WHERE job_status IN (0, 1);";
-        return Convert.ToInt32(command.ExecuteScalar()) > 0;
+        try
+        {
+            using var connection = _connectionFactory.OpenConnection();
+            using var command = connection.CreateCommand();
+            command.CommandText = "SELECT COUNT(*) FROM index_jobs WHERE job_status IN (0, 1);";
+            return Convert.ToInt32(command.ExecuteScalar()) > 0;
+        }
+        catch (SqliteException)
+        {
+            // A database that cannot be read just now, busy or locked, counts as busy: the worker
+            // backs off and asks again instead of ending.
+            return true;
+        }
     }
 
     private async Task ProcessJobAsync(IEmbeddingService embeddingService, EmbeddingJob job, CancellationToken cancellationToken)
@@ -183,14 +193,16 @@ public sealed class EmbeddingWorkerPool : IEmbeddingWorkerPool
 
     private async Task RaiseProgressAsync(EmbeddingJob job, bool succeeded)
     {
-        if (ProgressChanged is null)
+        // Read once, so a listener leaving between the check and the call cannot make it null.
+        var progressChanged = ProgressChanged;
+        if (progressChanged is null)
         {
             return;
         }
 
         // Counts are read from the database after every job, so each event means one extra query.
         var (pending, running, succeededCount, failed) = await _jobQueue.GetCountsAsync();
-        ProgressChanged(new EmbeddingJobProgressEventArgs(
+        progressChanged(new EmbeddingJobProgressEventArgs(
             JobId: job.JobId,
             SegmentId: job.SegmentId,
             Succeeded: succeeded,

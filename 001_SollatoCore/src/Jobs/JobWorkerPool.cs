@@ -66,6 +66,7 @@ public sealed class JobWorkerPool : IJobWorkerPool
         finally
         {
             _workers = null;
+            _cts.Dispose();
         }
     }
 
@@ -114,7 +115,9 @@ public sealed class JobWorkerPool : IJobWorkerPool
 
     private void RaiseProgress(IndexJob job, JobStatus status)
     {
-        if (ProgressChanged is null)
+        // Read once, so a listener leaving between the check and the call cannot make it null.
+        var progressChanged = ProgressChanged;
+        if (progressChanged is null)
         {
             return;
         }
@@ -139,7 +142,7 @@ public sealed class JobWorkerPool : IJobWorkerPool
             }
         }
 
-        ProgressChanged(new JobProgressEventArgs(
+        progressChanged(new JobProgressEventArgs(
             job.JobId,
             job.SourcePath,
             status,

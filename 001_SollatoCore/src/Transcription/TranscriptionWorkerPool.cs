@@ -82,6 +82,7 @@ public sealed class TranscriptionWorkerPool : ITranscriptionWorkerPool
             // Cleared even if a worker threw, so IsRunning turns false. The exception still
             // propagates unless it is a cancellation.
             _workers = null;
+            _cts.Dispose();
         }
     }
 
@@ -145,14 +146,23 @@ public sealed class TranscriptionWorkerPool : ITranscriptionWorkerPool
     /// </summary>
     private bool IsHigherPriorityQueueBusy()
     {
-        using var connection = _connectionFactory.OpenConnection();
-        using var command = connection.CreateCommand();
-        command.CommandText = """
-            SELECT
-                (SELECT COUNT(*) FROM index_jobs WHERE job_status IN (0, 1))
-                + (SELECT COUNT(*) FROM embedding_jobs WHERE job_status IN (0, 1));
-            """;
-        return Convert.ToInt32(command.ExecuteScalar()) > 0;
+        try
+        {
+            using var connection = _connectionFactory.OpenConnection();
+            using var command = connection.CreateCommand();
+            command.CommandText = """
+                SELECT
+                    (SELECT COUNT(*) FROM index_jobs WHERE job_status IN (0, 1))
+                    + (SELECT COUNT(*) FROM embedding_jobs WHERE job_status IN (0, 1));
+                """;
+            return Convert.ToInt32(command.ExecuteScalar()) > 0;
+        }
+        catch (SqliteException)
+        {
+            // A database that cannot be read just now, busy or locked, counts as busy: the worker
+            // backs off and asks again instead of ending.
+            return true;
+        }
     }
 
     private async Task ProcessJobAsync(TranscriptionJob job, CancellationToken cancellationToken)
@@ -187,10 +197,12 @@ public sealed class TranscriptionWorkerPool : ITranscriptionWorkerPool
     private async Task RaiseProgressAsync(TranscriptionJob job, bool succeeded)
     {
         // When nobody subscribes, the counts query is skipped entirely.
-        if (ProgressChanged is null) return;
+        // Read once, so a listener leaving between the check and the call cannot make it null.
+        var progressChanged = ProgressChanged;
+        if (progressChanged is null) return;
 
         var (pending, running, success, failed) = await _jobQueue.GetCountsAsync().ConfigureAwait(false);
-        ProgressChanged.Invoke(new TranscriptionJobProgressEventArgs(
+        progressChanged.Invoke(new TranscriptionJobProgressEventArgs(
             job.JobId, job.SourcePath, succeeded, pending, running, success, failed));
     }
 }
