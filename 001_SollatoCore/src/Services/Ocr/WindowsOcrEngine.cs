@@ -75,9 +75,10 @@ public sealed class WindowsOcrEngine : IOcrEngine
         using var softwareBitmap = await decoder.GetSoftwareBitmapAsync();
 
         // Bgra8 以外の SoftwareBitmap は Bgra8 に変換してから認識にかける。
-        var bitmapToRecognize = softwareBitmap.BitmapPixelFormat == BitmapPixelFormat.Bgra8
-            ? softwareBitmap
+        using var convertedBitmap = softwareBitmap.BitmapPixelFormat == BitmapPixelFormat.Bgra8
+            ? null
             : SoftwareBitmap.Convert(softwareBitmap, BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
+        var bitmapToRecognize = convertedBitmap ?? softwareBitmap;
 
         var result = await engine.RecognizeAsync(bitmapToRecognize);
 
