@@ -544,10 +544,11 @@ public partial class SettingsViewModel : ObservableObject
             var totalChanged = 0;
             var totalCloudOnly = 0;
             var totalSizeExceeded = 0;
+            var failedFolders = 0;
             foreach (var folder in folders)
             {
                 // A failing folder is skipped so the remaining folders still get scanned; its
-                // counts are simply left out of the totals.
+                // counts are left out of the totals and the message says how many failed.
                 try
                 {
                     var result = await _folderScanner.ScanAsync(folder);
@@ -558,6 +559,7 @@ public partial class SettingsViewModel : ObservableObject
                 }
                 catch (Exception)
                 {
+                    failedFolders++;
                 }
             }
 
@@ -573,6 +575,10 @@ public partial class SettingsViewModel : ObservableObject
             if (totalSizeExceeded > 0)
             {
                 skippedParts.Add($"サイズ超過のため{totalSizeExceeded}件をスキップ");
+            }
+            if (failedFolders > 0)
+            {
+                skippedParts.Add($"{failedFolders}件のフォルダはスキャンに失敗");
             }
 
             StatusMessage = skippedParts.Count == 0
