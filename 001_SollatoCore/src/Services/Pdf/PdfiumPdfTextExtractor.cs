@@ -181,8 +181,10 @@ public sealed class PdfiumPdfTextExtractor : IPdfTextExtractor
                 continue;
             }
 
-            // Code points above U+FFFF are truncated to a single UTF-16 unit here.
-            char c = (char)codePoint;
+            // A code point above U+FFFF becomes a surrogate pair: c is its low half, and the high
+            // half goes in just before it with the same box.
+            bool isSupplementary = codePoint is > 0xFFFF and <= 0x10FFFF;
+            char c = isSupplementary ? char.ConvertFromUtf32((int)codePoint)[1] : (char)codePoint;
 
             if (char.IsControl(c))
             {
@@ -237,6 +239,11 @@ public sealed class PdfiumPdfTextExtractor : IPdfTextExtractor
             {
                 currentLineCenterY = charCenterY;
                 currentLineMaxHeight = charHeight;
+            }
+
+            if (isSupplementary)
+            {
+                currentChars.Add((char.ConvertFromUtf32((int)codePoint)[0], left, right, bottom, top));
             }
 
             currentChars.Add((c, left, right, bottom, top));
