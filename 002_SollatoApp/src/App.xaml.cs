@@ -172,9 +172,10 @@ public partial class App : Application
 
     /// <summary>
     /// Watchers are disposed first so no new jobs are enqueued while the pools stop; the pools are
-    /// stopped before the host so their services are still resolvable.
+    /// stopped before the host so their services are still resolvable. The dispatcher has stopped
+    /// by now, so the stops run on the thread pool and OnExit waits for them to end.
     /// </summary>
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         foreach (var watcher in _folderWatchers)
         {
@@ -183,18 +184,22 @@ public partial class App : Application
 
         if (_host is not null)
         {
-            var workerPool = _host.Services.GetRequiredService<IJobWorkerPool>();
-            await workerPool.StopAsync();
+            var host = _host;
+            Task.Run(async () =>
+            {
+                var workerPool = host.Services.GetRequiredService<IJobWorkerPool>();
+                await workerPool.StopAsync();
 
-            // StopAsync is called even if this pool was never started during startup.
-            var embeddingWorkerPool = _host.Services.GetRequiredService<IEmbeddingWorkerPool>();
-            await embeddingWorkerPool.StopAsync();
+                // StopAsync is called even if this pool was never started during startup.
+                var embeddingWorkerPool = host.Services.GetRequiredService<IEmbeddingWorkerPool>();
+                await embeddingWorkerPool.StopAsync();
 
-            var transcriptionWorkerPool = _host.Services.GetRequiredService<ITranscriptionWorkerPool>();
-            await transcriptionWorkerPool.StopAsync();
+                var transcriptionWorkerPool = host.Services.GetRequiredService<ITranscriptionWorkerPool>();
+                await transcriptionWorkerPool.StopAsync();
 
-            await _host.StopAsync();
-            _host.Dispose();
+                await host.StopAsync();
+                host.Dispose();
+            }).GetAwaiter().GetResult();
         }
 
         base.OnExit(e);
