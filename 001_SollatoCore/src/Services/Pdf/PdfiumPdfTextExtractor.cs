@@ -183,8 +183,8 @@ public sealed class PdfiumPdfTextExtractor : IPdfTextExtractor
 
             // A code point above U+FFFF becomes a surrogate pair: c is its low half, and the high
             // half goes in just before it with the same box.
-            bool isSupplementary = codePoint is > 0xFFFF and <= 0x10FFFF;
-            char c = isSupplementary ? char.ConvertFromUtf32((int)codePoint)[1] : (char)codePoint;
+            string? surrogatePair = codePoint is > 0xFFFF and <= 0x10FFFF ? char.ConvertFromUtf32((int)codePoint) : null;
+            char c = surrogatePair?[1] ?? (char)codePoint;
 
             if (char.IsControl(c))
             {
@@ -241,9 +241,9 @@ public sealed class PdfiumPdfTextExtractor : IPdfTextExtractor
                 currentLineMaxHeight = charHeight;
             }
 
-            if (isSupplementary)
+            if (surrogatePair is not null)
             {
-                currentChars.Add((char.ConvertFromUtf32((int)codePoint)[0], left, right, bottom, top));
+                currentChars.Add((surrogatePair[0], left, right, bottom, top));
             }
 
             currentChars.Add((c, left, right, bottom, top));
