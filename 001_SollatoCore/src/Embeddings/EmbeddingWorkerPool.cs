@@ -116,6 +116,11 @@ public sealed class EmbeddingWorkerPool : IEmbeddingWorkerPool
             {
                 break;
             }
+            catch (SqliteException)
+            {
+                // A busy or locked database is treated like an empty queue: poll again later.
+                job = null;
+            }
 
             if (job is null)
             {

@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using Sollato.Core.Indexing;
 using Sollato.Core.Storage;
 
@@ -74,7 +75,17 @@ public sealed class JobWorkerPool : IJobWorkerPool
     {
         while (!cancellationToken.IsCancellationRequested)
         {
-            var job = await _jobQueue.DequeueAsync(cancellationToken);
+            IndexJob? job;
+            try
+            {
+                job = await _jobQueue.DequeueAsync(cancellationToken);
+            }
+            catch (SqliteException)
+            {
+                // A busy or locked database is treated like an empty queue: poll again later.
+                job = null;
+            }
+
             if (job is null)
             {
                 try

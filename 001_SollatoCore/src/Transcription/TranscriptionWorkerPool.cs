@@ -115,6 +115,11 @@ public sealed class TranscriptionWorkerPool : ITranscriptionWorkerPool
             {
                 break;
             }
+            catch (SqliteException)
+            {
+                // A busy or locked database is treated like an empty queue: poll again later.
+                job = null;
+            }
 
             // An empty queue makes the loop poll every PollDelay instead of spinning.
             if (job is null)
