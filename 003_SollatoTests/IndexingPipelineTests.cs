@@ -208,7 +208,7 @@ public class IndexingPipelineTests
         await settings.RebuildIndexCommand.ExecuteAsync(null);
         Assert.Equal(0, settings.IndexedCount);
         Assert.Equal(2, app.Count("SELECT COUNT(*) FROM index_jobs WHERE job_status = 0"));
-        await TestApp.WaitUntilAsync(() => app.Count("SELECT COUNT(*) FROM index_jobs WHERE job_status IN (0, 1)") == 0);
+        await app.WaitForIndexingAsync();
         await settings.VacuumDatabaseCommand.ExecuteAsync(null);
         Assert.StartsWith("データベースを最適化しました", settings.StatusMessage);
         Assert.Equal(2, settings.IndexedCount);

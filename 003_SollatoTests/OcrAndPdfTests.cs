@@ -28,7 +28,7 @@ public class OcrAndPdfTests
         var notice = Path.Combine(app.DocsFolder, "notice.png");
         DrawImage(notice, "お支払期限は来月末です");
         await app.Scanner.ScanAsync((await app.Folders.ListAsync()).Single());
-        await TestApp.WaitUntilAsync(() => app.Count("SELECT COUNT(*) FROM index_jobs WHERE job_status IN (0, 1)") == 0);
+        await app.WaitForIndexingAsync();
         Assert.Equal(notice, Assert.Single(await app.SearchAsync("支払期限")).SourcePath);
     }
 

@@ -153,8 +153,12 @@ public sealed class TestApp : IAsyncDisposable
     public async Task IndexAsync()
     {
         await WorkerPool.StartAsync(2);
-        await WaitUntilAsync(() => Count("SELECT COUNT(*) FROM index_jobs WHERE job_status IN (0, 1)") == 0);
+        await WaitForIndexingAsync();
     }
+
+    /// <summary>Waits, with the index workers already running, until no indexing job is pending or running.</summary>
+    public Task WaitForIndexingAsync() =>
+        WaitUntilAsync(() => Count("SELECT COUNT(*) FROM index_jobs WHERE job_status IN (0, 1)") == 0);
 
     public async Task<IReadOnlyList<SearchResultItem>> SearchAsync(string text, string mode = "完全一致")
     {
