@@ -305,12 +305,12 @@ public sealed class HybridSearchService : ISearchService
             // term.
             var terms = queryText.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             var snippet = SnippetBuilder.BuildSnippet(Text, terms, 20, "[", "]", "...");
-            // With no term found in the text, the preview falls back to the first 80 characters,
+            // With no term found in the text, the snippet falls back to the first 80 characters,
             // and HasLiteralMatch becomes false.
-            var previewSnippet = snippet ?? Text.Substring(0, Math.Min(80, Text.Length));
+            var snippetText = snippet ?? Text.Substring(0, Math.Min(80, Text.Length));
             // The wider 250-character snippet falls back to the whole segment text when no term
             // matches.
-            var previewField = SnippetBuilder.BuildSnippet(Text, terms, 250, "[", "]", "...") ?? Text;
+            var previewText = SnippetBuilder.BuildSnippet(Text, terms, 250, "[", "]", "...") ?? Text;
             var location = SegmentLocationFormatter.Format(MetadataJson);
 
             return new SearchResultItem(
@@ -318,8 +318,8 @@ public sealed class HybridSearchService : ISearchService
                 SourcePath,
                 Kind,
                 MTime,
-                previewSnippet,
-                previewField,
+                snippetText,
+                previewText,
                 location,
                 HasLiteralMatch: snippet != null);
         }

@@ -13,7 +13,7 @@ public sealed class FileChangeDebouncer : IFileChangeDebouncer, IDisposable
     /// Keys compare case-insensitively, so notices for the same path in different letter case merge
     /// into one pending entry.
     /// </summary>
-    private readonly ConcurrentDictionary<string, (DateTime FirstSeenUtc, FileChangeKind Kind)> _pending =
+    private readonly ConcurrentDictionary<string, (DateTime LastSeenUtc, FileChangeKind Kind)> _pending =
         new(StringComparer.OrdinalIgnoreCase);
 
     public FileChangeDebouncer(TimeSpan? debounceWindow = null, TimeSpan? pollInterval = null)
@@ -39,8 +39,8 @@ public sealed class FileChangeDebouncer : IFileChangeDebouncer, IDisposable
         DateTime now = DateTime.UtcNow;
         foreach (var entry in _pending)
         {
-            (string path, DateTime firstSeenUtc, FileChangeKind kind) = (entry.Key, entry.Value.FirstSeenUtc, entry.Value.Kind);
-            if (now - firstSeenUtc < _debounceWindow)
+            (string path, DateTime lastSeenUtc, FileChangeKind kind) = (entry.Key, entry.Value.LastSeenUtc, entry.Value.Kind);
+            if (now - lastSeenUtc < _debounceWindow)
             {
                 continue;
             }
@@ -48,7 +48,7 @@ public sealed class FileChangeDebouncer : IFileChangeDebouncer, IDisposable
             // The entry is removed only if no newer Enqueue replaced it since the snapshot;
             // otherwise the newer entry stays pending.
             if (_pending.TryGetValue(path, out var current)
-                && current.FirstSeenUtc == firstSeenUtc
+                && current.LastSeenUtc == lastSeenUtc
                 && _pending.TryRemove(new KeyValuePair<string, (DateTime, FileChangeKind)>(path, current)))
             {
                 Flushed?.Invoke(path, kind);

@@ -26,9 +26,9 @@ public static class PerspectiveCorrector
         using Mat edges = new Mat();
         Cv2.Canny(blurred, edges, 50, 150, 3, false);
 
-        using Mat dilated = Cv2.GetStructuringElement(MorphShapes.Rect, new OpenCvSharp.Size(5, 5));
+        using Mat kernel = Cv2.GetStructuringElement(MorphShapes.Rect, new OpenCvSharp.Size(5, 5));
         using Mat dilatedEdges = new Mat();
-        Cv2.Dilate(edges, dilatedEdges, dilated);
+        Cv2.Dilate(edges, dilatedEdges, kernel);
 
         Cv2.FindContours(
             dilatedEdges,
