@@ -235,7 +235,7 @@ public partial class App : Application
         // .NET 10 SIMD実装のベクトル検索(sqlite-vec未使用、参照: memory/project_embeddinggemma_decision.md)
         services.AddSingleton<IVectorSearchService>(sp => new SimdVectorSearchService(
             sp.GetRequiredService<IEmbeddingRepository>(),
-            "embeddinggemma-300M-Q8_0.gguf"));
+            LlamaSharpEmbeddingService.ModelFileName));
 
         services.AddSingleton<ISearchService, HybridSearchService>();
         services.AddSingleton<ISemanticHighlightService, SemanticHighlightService>();

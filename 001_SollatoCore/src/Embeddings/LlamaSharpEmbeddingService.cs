@@ -12,7 +12,7 @@ namespace Sollato.Core.Embeddings;
 /// </summary>
 public sealed class LlamaSharpEmbeddingService : IEmbeddingService, IDisposable
 {
-    public const string ModelFileNameConst = "embeddinggemma-300M-Q8_0.gguf";
+    public const string ModelFileName = "embeddinggemma-300M-Q8_0.gguf";
     /// <summary>
     /// Dimension reports this constant and does not read it from the loaded model. A different
     /// model file must keep 768.
@@ -46,7 +46,7 @@ public sealed class LlamaSharpEmbeddingService : IEmbeddingService, IDisposable
             : Math.Max(1, Environment.ProcessorCount / 2);
     }
 
-    public string ModelName => ModelFileNameConst;
+    public string ModelName => ModelFileName;
     public int Dimension => ExpectedDimension;
 
     public async Task<float[]> GetEmbeddingAsync(string text, CancellationToken cancellationToken = default)

@@ -335,7 +335,7 @@ public partial class SettingsViewModel : ObservableObject
 
         // This key must match the model file name the embedding locator and workers use; queued
         // jobs are keyed by it.
-        var modelKey = "embeddinggemma-300M-Q8_0.gguf";
+        var modelKey = LlamaSharpEmbeddingService.ModelFileName;
         var enqueued = await _embeddingJobQueue.EnqueueMissingAsync(modelKey, SelectedBackfillFolder.PathPrefix);
         StatusMessage = $"バックフィルを開始しました({enqueued}件を投入)。";
         await RefreshBackfillStatsAsync();
