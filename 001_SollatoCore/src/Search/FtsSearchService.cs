@@ -336,8 +336,8 @@ public sealed class FtsSearchService : ISearchService
     private static void AddParameters(SqliteCommand command, string matchExpression, SearchQuery query)
     {
         command.Parameters.AddWithValue("$query", matchExpression);
-        // Only documents whose status equals 1 are searched.
-        command.Parameters.AddWithValue("$indexed", 1);
+        // Only indexed documents are searched.
+        command.Parameters.AddWithValue("$indexed", (int)DocumentStatus.Indexed);
 
         if (query.KindFilter.HasValue)
         {

@@ -236,7 +236,7 @@ public sealed class HybridSearchService : ISearchService
             command.Parameters.AddWithValue($"$id{i}", segmentIds[i]);
         }
 
-        command.Parameters.AddWithValue("$indexed", 1);
+        command.Parameters.AddWithValue("$indexed", (int)DocumentStatus.Indexed);
 
         if (query.KindFilter.HasValue)
         {
