@@ -43,27 +43,20 @@ public sealed class EmbeddingRepository : IEmbeddingRepository
         }
 
         using var transaction = connection.BeginTransaction();
-        try
+        foreach (var (segmentId, dim, blob) in legacyRows)
         {
-            foreach (var (segmentId, dim, blob) in legacyRows)
-            {
-                var floats = new float[dim];
-                // blob.Length equals dim * 4 by the filter, so the copy fills the array exactly.
-                Buffer.BlockCopy(blob, 0, floats, 0, blob.Length);
-                using var update = connection.CreateCommand();
-                update.Transaction = transaction;
-                update.CommandText = "UPDATE segment_embeddings SET vector = $vector WHERE segment_id = $segmentId;";
-                update.Parameters.AddWithValue("$vector", FloatsToBlob(floats));
-                update.Parameters.AddWithValue("$segmentId", segmentId);
-                update.ExecuteNonQuery();
-            }
+            var floats = new float[dim];
+            // blob.Length equals dim * 4 by the filter, so the copy fills the array exactly.
+            Buffer.BlockCopy(blob, 0, floats, 0, blob.Length);
+            using var update = connection.CreateCommand();
+            update.Transaction = transaction;
+            update.CommandText = "UPDATE segment_embeddings SET vector = $vector WHERE segment_id = $segmentId;";
+            update.Parameters.AddWithValue("$vector", FloatsToBlob(floats));
+            update.Parameters.AddWithValue("$segmentId", segmentId);
+            update.ExecuteNonQuery();
+        }
 
-            transaction.Commit();
-        }
-        finally
-        {
-            transaction.Dispose();
-        }
+        transaction.Commit();
     }
 
     public Task SaveAsync(long segmentId, string modelName, float[] vector, CancellationToken cancellationToken = default)

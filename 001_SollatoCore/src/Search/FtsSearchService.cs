@@ -251,7 +251,7 @@ public sealed class FtsSearchService : ISearchService
             .Select(c => BuildContentMatchItem(c, terms));
         results.AddRange(contentResults);
 
-        return results.ToList();
+        return results;
     }
 
     private static SearchResultItem BuildContentMatchItem(ContentMatch content, string[] terms)

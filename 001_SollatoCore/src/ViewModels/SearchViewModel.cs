@@ -285,7 +285,6 @@ public partial class SearchViewModel : ObservableObject
 
     partial void OnQueryTextChanged(string value)
     {
-        _ = value;
         // Only the page is reset here. Typing does not start a search; the search command has to
         // be run.
         PageIndex = 0;
@@ -319,13 +318,11 @@ public partial class SearchViewModel : ObservableObject
 
     partial void OnSelectedKindFilterChanged(DocumentKindFilterOption value)
     {
-        _ = value;
         _ = RunSearchAsync();
     }
 
     partial void OnSelectedSearchModeChanged(SearchModeOption value)
     {
-        _ = value;
         _ = RunSearchAsync();
     }
 
