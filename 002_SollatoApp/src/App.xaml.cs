@@ -81,7 +81,7 @@ public partial class App : Application
             // 登録済みの監視フォルダをスキャン (起動している間に追加されたファイルもここで取り込む)
             var watchedFolderRepository = _host.Services.GetRequiredService<IWatchedFolderRepository>();
             var folderScanner = _host.Services.GetRequiredService<FolderScanner>();
-            var logger = _host.Services.GetRequiredService<Microsoft.Extensions.Logging.ILogger<App>>();
+            var logger = _host.Services.GetRequiredService<ILogger<App>>();
 
             var folders = await watchedFolderRepository.ListAsync();
             // Each folder is scanned on its own; one failing scan is logged and the rest still
@@ -229,7 +229,7 @@ public partial class App : Application
         // IEmbeddingWorkerPool はこれを WorkerCount 回呼び出し、pool 内にインスタンスを保持する。
         services.AddSingleton<IEmbeddingService>(sp => new LlamaSharpEmbeddingService(
             sp.GetRequiredService<IEmbeddingModelLocator>(),
-            sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<LlamaSharpEmbeddingService>>(),
+            sp.GetRequiredService<ILogger<LlamaSharpEmbeddingService>>(),
             0));
 
         // .NET 10 SIMD実装のベクトル検索(sqlite-vec未使用、参照: memory/project_embeddinggemma_decision.md)
@@ -246,7 +246,7 @@ public partial class App : Application
         // (LLamaParam の ThreadCount は LlamaSharpEmbeddingService インスタンス生成時に確定する)
         services.AddSingleton<Func<IEmbeddingService>>(sp => () => new LlamaSharpEmbeddingService(
             sp.GetRequiredService<IEmbeddingModelLocator>(),
-            sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<LlamaSharpEmbeddingService>>(),
+            sp.GetRequiredService<ILogger<LlamaSharpEmbeddingService>>(),
             sp.GetRequiredService<ISettingsService>().Current.EmbeddingThreadsPerWorker));
 
         services.AddSingleton<IEmbeddingWorkerPool, EmbeddingWorkerPool>();
@@ -260,7 +260,7 @@ public partial class App : Application
         // (Whisper.net の Runtime 設定は WhisperTranscriptionService インスタンス生成時に確定する)
         services.AddSingleton<Func<ITranscriptionService>>(sp => () => new WhisperTranscriptionService(
             sp.GetRequiredService<IAppPaths>().TranscriptionModelFilePath,
-            sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<WhisperTranscriptionService>>(),
+            sp.GetRequiredService<ILogger<WhisperTranscriptionService>>(),
             sp.GetRequiredService<ISettingsService>().Current.TranscriptionThreadsPerWorker));
 
         services.AddSingleton<ITranscriptionWorkerPool, TranscriptionWorkerPool>();
@@ -270,7 +270,7 @@ public partial class App : Application
         services.AddSingleton<WindowsOcrEngine>();
         services.AddSingleton<TesseractOcrEngine>(sp => new TesseractOcrEngine(
             Path.Combine(AppContext.BaseDirectory, "tessdata"),
-            sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<TesseractOcrEngine>>()));
+            sp.GetRequiredService<ILogger<TesseractOcrEngine>>()));
         services.AddSingleton<IImagePreprocessor, OpenCvImagePreprocessor>();
         services.AddSingleton<OcrService>();
 

@@ -27,7 +27,7 @@ public sealed class SimdVectorSearchService : IVectorSearchService
 
         // Each iteration writes only its own slot in scores, so the parallel loop needs no
         // locking.
-        System.Threading.Tasks.Parallel.For(0, all.Count, i =>
+        Parallel.For(0, all.Count, i =>
         {
             var vector = all[i].Vector;
             var simdAccumulator = Vector<float>.Zero;

@@ -94,7 +94,7 @@ public sealed class OcrService
     }
 
     /// <summary>金額記法の正規化を OCR 結果全体に適用する。</summary>
-    static OcrResult NormalizeAmountNotation(OcrResult result)
+    private static OcrResult NormalizeAmountNotation(OcrResult result)
     {
         // FullText and each line's text are normalized separately, so both carry the same
         // notation.

@@ -21,18 +21,18 @@ public static class PerspectiveCorrector
     public static bool TryDetectDocumentCorners(Mat gray, out Point2f[] orderedCorners)
     {
         using Mat blurred = new Mat();
-        Cv2.GaussianBlur(gray, blurred, new OpenCvSharp.Size(5, 5), 0);
+        Cv2.GaussianBlur(gray, blurred, new Size(5, 5), 0);
 
         using Mat edges = new Mat();
         Cv2.Canny(blurred, edges, 50, 150, 3, false);
 
-        using Mat kernel = Cv2.GetStructuringElement(MorphShapes.Rect, new OpenCvSharp.Size(5, 5));
+        using Mat kernel = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(5, 5));
         using Mat dilatedEdges = new Mat();
         Cv2.Dilate(edges, dilatedEdges, kernel);
 
         Cv2.FindContours(
             dilatedEdges,
-            out OpenCvSharp.Point[][] contours,
+            out Point[][] contours,
             out _,
             RetrievalModes.List,
             ContourApproximationModes.ApproxSimple);
@@ -51,7 +51,7 @@ public static class PerspectiveCorrector
             double perimeter = Cv2.ArcLength(candidate.Contour, true);
             // Tolerance is 2% of the perimeter, so a 4000-pixel outline may deviate by 80 pixels
             // and still reduce to four corners; the largest such quad wins.
-            OpenCvSharp.Point[] approximated = Cv2.ApproxPolyDP(candidate.Contour, 0.02 * perimeter, true);
+            Point[] approximated = Cv2.ApproxPolyDP(candidate.Contour, 0.02 * perimeter, true);
 
             if (approximated.Length == 4)
             {
@@ -102,7 +102,7 @@ public static class PerspectiveCorrector
         using Mat transform = Cv2.GetPerspectiveTransform(orderedCorners, destination);
         // The caller owns and must dispose the returned Mat.
         Mat warped = new Mat();
-        Cv2.WarpPerspective(src, warped, transform, new OpenCvSharp.Size(width, height), InterpolationFlags.Linear, BorderTypes.Constant);
+        Cv2.WarpPerspective(src, warped, transform, new Size(width, height), InterpolationFlags.Linear, BorderTypes.Constant);
         return warped;
     }
 
