@@ -232,7 +232,7 @@ public partial class App : Application
             sp.GetRequiredService<ILogger<LlamaSharpEmbeddingService>>(),
             0));
 
-        // .NET 10 SIMD実装のベクトル検索(sqlite-vec未使用、参照: memory/project_embeddinggemma_decision.md)
+        // .NET 10 SIMD実装のベクトル検索(sqlite-vec未使用)
         services.AddSingleton<IVectorSearchService>(sp => new SimdVectorSearchService(
             sp.GetRequiredService<IEmbeddingRepository>(),
             LlamaSharpEmbeddingService.ModelFileName));
@@ -266,7 +266,7 @@ public partial class App : Application
         services.AddSingleton<ITranscriptionWorkerPool, TranscriptionWorkerPool>();
 
         // 画像からの文字認識(OCR)関連
-        // 軽量モードはWindows標準OCR、高精度モードはTesseractをバンドル(ADR 0003)。
+        // 軽量モードはWindows標準OCR、高精度モードはTesseractをバンドル。
         services.AddSingleton<WindowsOcrEngine>();
         services.AddSingleton<TesseractOcrEngine>(sp => new TesseractOcrEngine(
             Path.Combine(AppContext.BaseDirectory, "tessdata"),

@@ -5,7 +5,6 @@ namespace Sollato.Core.Services;
 /// <summary>
 /// アプリケーションフォルダ・ファイルパスの準備・提供。
 /// 管理者権限を必要としないよう、ユーザープロファイルのAppData(Roaming)フォルダに配置する。
-/// 要件: 4.6(ログ等のアプリケーションフォルダへの配置)
 /// </summary>
 public sealed class AppPaths : IAppPaths
 {

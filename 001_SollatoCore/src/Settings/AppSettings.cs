@@ -7,7 +7,7 @@ namespace Sollato.Core.Settings;
 /// </summary>
 public sealed class AppSettings
 {
-    /// <summary>OCRエンジン選択方針。要件5.5</summary>
+    /// <summary>OCRエンジン選択方針。</summary>
     public OcrEngineMode OcrEngineMode { get; set; }
 
     /// <summary>OCR適用言語。</summary>

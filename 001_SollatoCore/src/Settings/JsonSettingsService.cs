@@ -6,7 +6,7 @@ namespace Sollato.Core.Settings;
 
 /// <summary>
 /// JSONファイルベースの設定永続化。DBは使わず、AppDataフォルダ直下の
-/// settings.json1ファイルに保存する(再起動後も保持。要件4.4,5.5)。
+/// settings.json1ファイルに保存する(再起動後も保持)。
 /// </summary>
 public sealed class JsonSettingsService : ISettingsService
 {
