@@ -18,6 +18,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using System.IO;
 using System.Windows;
+using System.Windows.Threading;
 
 namespace Sollato.App;
 
@@ -172,8 +173,10 @@ public partial class App : Application
 
     /// <summary>
     /// Watchers are disposed first so no new jobs are enqueued while the pools stop; the pools are
-    /// stopped before the host so their services are still resolvable. The dispatcher has stopped
-    /// by now, so the stops run on the thread pool and OnExit waits for them to end.
+    /// stopped before the host so their services are still resolvable. Exit is raised before the
+    /// dispatcher shuts down, and the pools' progress handlers wait on it with Invoke, so the stops
+    /// run on the thread pool and OnExit pushes a dispatcher frame that serves those calls until
+    /// the stops have ended.
     /// </summary>
     protected override void OnExit(ExitEventArgs e)
     {
@@ -185,7 +188,7 @@ public partial class App : Application
         if (_host is not null)
         {
             var host = _host;
-            Task.Run(async () =>
+            var stopTask = Task.Run(async () =>
             {
                 var workerPool = host.Services.GetRequiredService<IJobWorkerPool>();
                 await workerPool.StopAsync();
@@ -199,7 +202,12 @@ public partial class App : Application
 
                 await host.StopAsync();
                 host.Dispose();
-            }).GetAwaiter().GetResult();
+            });
+
+            var frame = new DispatcherFrame();
+            stopTask.ContinueWith(_ => Dispatcher.BeginInvoke(() => frame.Continue = false));
+            Dispatcher.PushFrame(frame);
+            stopTask.GetAwaiter().GetResult();
         }
 
         base.OnExit(e);
