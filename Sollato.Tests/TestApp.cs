@@ -73,7 +73,7 @@ public sealed class TestApp : IAsyncDisposable
         EmbeddingModelLocator = new EmbeddingModelLocator(Paths);
         EmbeddingService = new LlamaSharpEmbeddingService(EmbeddingModelLocator, NullLogger<LlamaSharpEmbeddingService>.Instance, 0);
         var repository = new EmbeddingRepository(ConnectionFactory);
-        var vectorSearch = new SimdVectorSearchService(repository, "embeddinggemma-300M-Q8_0.gguf");
+        var vectorSearch = new SimdVectorSearchService(repository, LlamaSharpEmbeddingService.ModelFileName);
         SearchService = new HybridSearchService(new FtsSearchService(ConnectionFactory), EmbeddingService, vectorSearch, ConnectionFactory, Settings, NullLogger<HybridSearchService>.Instance);
         EmbeddingWorkerPool = new EmbeddingWorkerPool(EmbeddingJobQueue, () => new LlamaSharpEmbeddingService(
             EmbeddingModelLocator, NullLogger<LlamaSharpEmbeddingService>.Instance, Settings.Current.EmbeddingThreadsPerWorker), repository, ConnectionFactory);
